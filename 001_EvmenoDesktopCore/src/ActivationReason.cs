@@ -1,0 +1,17 @@
+using System.Net.Http.Json;
+using System.Text.Json;
+
+namespace Evmeno.Desktop.Core;
+
+public enum ActivationReason
+{
+    Missing,
+    Network,
+    Revoked,
+    EmailMismatch,
+    Busy,
+    BadCredentials,
+    BadResponse,
+    Error,
+    AccountExists
+}

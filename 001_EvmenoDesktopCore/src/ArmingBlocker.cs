@@ -1,0 +1,9 @@
+namespace Evmeno.Desktop.Core;
+
+public enum ArmingBlocker
+{
+    NotWindows,
+    NoExe,
+    NoPassword,
+    NotPaid
+}

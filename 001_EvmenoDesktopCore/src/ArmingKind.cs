@@ -1,0 +1,10 @@
+namespace Evmeno.Desktop.Core;
+
+public enum ArmingKind
+{
+    Armed,
+    NotEligible,
+    ArmInProcess,
+    NeedsElevation,
+    CannotElevate
+}

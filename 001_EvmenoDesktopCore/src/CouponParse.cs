@@ -1,0 +1,8 @@
+namespace Evmeno.Desktop.Core;
+
+public enum CouponParse
+{
+    Absent,
+    Malformed,
+    Valid
+}

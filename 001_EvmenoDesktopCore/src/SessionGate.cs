@@ -1,0 +1,10 @@
+using Evmeno.Blocks;
+
+namespace Evmeno.Desktop.Core;
+
+public enum SessionGate
+{
+    Signup,
+    Login,
+    Recover
+}

@@ -1,0 +1,7 @@
+namespace Evmeno.Desktop.Core;
+
+public enum WindowTheme
+{
+    Dark,
+    Light
+}
