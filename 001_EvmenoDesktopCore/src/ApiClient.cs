@@ -89,19 +89,19 @@ namespace Evmeno.Desktop.Core
                 // ok needs both the ok flag and a raw state of active. hwidMismatch reads the raw
                 // state because ToLicenseState folds hwid_mismatch into revoked.
                 return new VerifyResult(
-                    ok: Bool(o, "ok") && Str(o, "state") == "active",
-                    state: state,
-                    expiresAt: Str(o, "expires_at"),
-                    graceEndsAt: Str(o, "grace_ends_at"),
-                    networkFailed: false,
-                    hwidMismatch: Str(o, "state") == "hwid_mismatch");
+                    Ok: Bool(o, "ok") && Str(o, "state") == "active",
+                    State: state,
+                    ExpiresAt: Str(o, "expires_at"),
+                    GraceEndsAt: Str(o, "grace_ends_at"),
+                    NetworkFailed: false,
+                    HwidMismatch: Str(o, "state") == "hwid_mismatch");
             }
             // Reached on every non-200 and on a 200 whose body is not JSON. Only 401 reads as
             // revoked; everything else reads as inactive.
             return new VerifyResult(
-                ok: false,
-                state: status == 401 ? "revoked" : "inactive",
-                expiresAt: null, graceEndsAt: null, networkFailed: false);
+                Ok: false,
+                State: status == 401 ? "revoked" : "inactive",
+                ExpiresAt: null, GraceEndsAt: null, NetworkFailed: false, HwidMismatch: false);
         }
 
         /// <summary>Bearer read of GET /desktop/account — the customer's own account
@@ -121,16 +121,16 @@ namespace Evmeno.Desktop.Core
             var photo = IsServerAvatar(Str(o, "avatar_url")) ? Str(o, "avatar_url") : null;
             // For state, anything but active, including a missing value, reads as expired.
             return new AccountView(
-                name: Str(o, "name"),
-                email: Str(o, "email"),
-                phone: Str(o, "phone"),
-                avatarUrl: photo,
-                hasPassword: Bool(o, "has_password"),
-                hasRemovalPassword: Bool(o, "has_removal_password"),
-                plan: subscribed ? plan : null,
-                expiresAt: Str(o, "expires_at"),
-                lifetime: Bool(o, "lifetime"),
-                state: Str(o, "state") == "active" ? "active" : "expired");
+                Name: Str(o, "name"),
+                Email: Str(o, "email"),
+                Phone: Str(o, "phone"),
+                AvatarUrl: photo,
+                HasPassword: Bool(o, "has_password"),
+                HasRemovalPassword: Bool(o, "has_removal_password"),
+                Plan: subscribed ? plan : null,
+                ExpiresAt: Str(o, "expires_at"),
+                Lifetime: Bool(o, "lifetime"),
+                State: Str(o, "state") == "active" ? "active" : "expired");
         }
 
         /// <summary>POST /desktop/account/password — first-time (no current) or changed
@@ -523,7 +523,7 @@ namespace Evmeno.Desktop.Core
         };
 
         private static VerifyResult Blank()
-            => new(ok: false, state: null, expiresAt: null, graceEndsAt: null, networkFailed: false);
+            => new(Ok: false, State: null, ExpiresAt: null, GraceEndsAt: null, NetworkFailed: false, HwidMismatch: false);
 
         /// <summary>POST /desktop/avatar — bearer multipart upload (field `file`, PNG of the
         /// account photo). Returns the server-relative path from the answer's `url`,

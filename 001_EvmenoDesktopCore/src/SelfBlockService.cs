@@ -49,12 +49,12 @@ public sealed class SelfBlockService
 
         var now = _now();
         // The commitment is resolved before anything is written. If it cannot be turned into a
-        // lock, the add is refused as Locked and the files stay as they were.
+        // lock, the add is refused as Invalid and the files stay as they were.
         var lock_ = SelfBlocks.TryToCommitment(commitment, now, out var c);
-        if (!lock_) return BlockAddResult.Refuse(BlockAddFailure.Locked);
+        if (!lock_) return BlockAddResult.Refuse(BlockAddFailure.Invalid);
 
-        // Any commitment makes the item mandatory. DailyMinutes is kept only for DailyQuota, and a
-        // ChannelQuota item never keeps a schedule.
+        // Any commitment makes the item mandatory. DailyMinutes is kept only for TimeLimits, and an
+        // Extensions item never keeps a schedule.
         var item = new BlockItem(
             _newId(),
             value,
@@ -63,14 +63,14 @@ public sealed class SelfBlockService
             c?.Until,
             now,
             match,
-            input.Section == BlockSection.DailyQuota ? input.DailyMinutes : null,
-            input.Section == BlockSection.ChannelQuota ? null : input.Schedule);
+            input.Section == BlockSection.TimeLimits ? input.DailyMinutes : null,
+            input.Section == BlockSection.Extensions ? null : input.Schedule);
         var updated = SelfBlocks.WithAdded(input.Section, set[input.Section], item);
         // The section list is cleared and refilled in place so that Save splits the same set it
         // loaded.
         set[input.Section].Clear();
         set[input.Section].AddRange(updated);
-        return _store.Save(set) ? BlockAddResult.Accept() : BlockAddResult.Refuse(BlockAddFailure.Persist);
+        return _store.Save(set) ? BlockAddResult.Accept() : BlockAddResult.Refuse(BlockAddFailure.Io);
     }
 
     /// <summary>
@@ -89,14 +89,14 @@ public sealed class SelfBlockService
     /// Adds each plain value not already present in that section, as one atomic
     /// document, under the shared add checks. A blank or value-less line is
     /// skipped; an invalid one fails the whole document with
-    /// <see cref="BlockAddFailure.MalformedJson"/> and writes nothing.
+    /// <see cref="BlockAddFailure.Invalid"/> and writes nothing.
     /// </summary>
     public BlockImportResult Import(BlockSection section, IReadOnlyList<string> values, CommitmentInput? commitment)
     {
         ArgumentNullException.ThrowIfNull(values);
         var now = _now();
         var lock_ = SelfBlocks.TryToCommitment(commitment, now, out var c);
-        if (!lock_) return BlockImportResult.Fail(BlockAddFailure.Locked);
+        if (!lock_) return BlockImportResult.Fail(BlockAddFailure.Invalid);
 
         var set = _store.Load();
         // This copy grows with each accepted line, so a value repeated inside the document is
@@ -106,13 +106,14 @@ public sealed class SelfBlockService
         foreach (var raw in values)
         {
             var (valid, value, match, failure) = SelfBlocks.CheckInput(
-                new BlockInput(section, raw, AppMatch.Any, c is not null), existing);
+                new BlockInput(section, raw, AppMatch.Process, c is not null, c?.Lifetime ?? false,
+                    c is null ? 0 : commitment!.Days), existing);
             if (!valid)
             {
-                // Only MalformedJson aborts the whole import. Any other refusal just skips that
+                // Only Invalid aborts the whole import. Any other refusal just skips that
                 // line.
-                if (failure == BlockAddFailure.MalformedJson)
-                    return BlockImportResult.Fail(BlockAddFailure.MalformedJson);
+                if (failure == BlockAddFailure.Invalid)
+                    return BlockImportResult.Fail(BlockAddFailure.Invalid);
                 continue;
             }
             var key = SelfBlocks.Key(section, match, value);
@@ -124,11 +125,11 @@ public sealed class SelfBlockService
             existing.Add(item);
         }
         // If the document adds nothing, for example because every value is already present, it
-        // also fails as MalformedJson and nothing is written.
-        if (added.Count == 0) return BlockImportResult.Fail(BlockAddFailure.MalformedJson);
+        // also fails as Invalid and nothing is written.
+        if (added.Count == 0) return BlockImportResult.Fail(BlockAddFailure.Invalid);
         // Only what the original OS did not already hold.
         set[section].AddRange(added);
-        return _store.Save(set) ? BlockImportResult.Accept() : BlockImportResult.Fail(BlockAddFailure.Persist);
+        return _store.Save(set) ? BlockImportResult.Accept() : BlockImportResult.Fail(BlockAddFailure.Io);
     }
 
     public bool Delete(BlockSection section, string id)

@@ -87,7 +87,7 @@ public sealed class SelfBlockStore
     /// Every section key present (missing section → empty, Mac parity); items
     /// without an id or value are ignored; a missing file, or torn/non-JSON
     /// bytes, is all-empty. Each item carries <c>match</c> (any missing or
-    /// unknown value → any, Mac parity).
+    /// unknown value → process, Mac parity).
     /// </summary>
     private Dictionary<BlockSection, List<StoredBlock>> ReadBlocks()
     {

@@ -1,6 +1,5 @@
 using System.Net.Http.Json;
 using System.Text.Json.Serialization;
-using Evmeno.Blocks.Api.Abstraction.Dtos;
 
 namespace Evmeno.Desktop.Core;
 

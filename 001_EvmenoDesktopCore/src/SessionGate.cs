@@ -1,5 +1,3 @@
-using Evmeno.Blocks;
-
 namespace Evmeno.Desktop.Core;
 
 public enum SessionGate

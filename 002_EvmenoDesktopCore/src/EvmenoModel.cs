@@ -59,7 +59,8 @@ public enum ModeRefusal
     Locked,
     Busy,
     Unknown,
-    Full
+    Full,
+    StoreError
 }
 
 public enum ActiveKind

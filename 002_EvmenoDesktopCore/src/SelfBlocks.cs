@@ -37,7 +37,7 @@ public static class SelfBlocks
     /// spelling.
     /// </summary>
     public static string Key(BlockSection section, AppMatch match, string value)
-        => section == BlockSection.Websites
+        => section == BlockSection.Sites
             ? Key(match, SiteAddress.Canonical(value))
             : Key(match, value);
 
@@ -169,7 +169,7 @@ public static class SelfBlocks
             value = TimeLimitValue(value);
             if ( value.Length == 0 ) return Rejected(BlockAddFailure.Invalid);
         }
-        else if ( input.Section == BlockSection.Websites )
+        else if ( input.Section == BlockSection.Sites )
         {
             value = SiteAddress.Canonical(value);
             if ( value.Length == 0 ) return Rejected(BlockAddFailure.Invalid);
@@ -177,7 +177,7 @@ public static class SelfBlocks
 
         // The length limit applies to the normalised value: the canonical address, the full path
         // or the unquoted text.
-        int limit = input.Section == BlockSection.Websites ? 255 : 512;
+        int limit = input.Section == BlockSection.Sites ? 255 : 512;
         if ( value.Length > limit ) return Rejected(BlockAddFailure.Invalid);
         if ( input.Section == BlockSection.Folders && !BlockSafety.IsSafeToLockFolder(value) ) return Rejected(BlockAddFailure.Unsafe);
         if ( input.Section == BlockSection.Paths && !BlockSafety.IsSafePathTarget(value) ) return Rejected(BlockAddFailure.Unsafe);

@@ -98,8 +98,7 @@ public static class TrustedClock
         // Invariant formatting keeps the numbers free of group separators or local digits. The
         // keys match the ones Parse reads.
         return FormattableString.Invariant(
-            $"{{\"trusted_utc_ms\":{reading.TrustedUtcMs},\"tick_ms\":{reading.TickMs}," +
-            $"\"zone\":{JsonSerializer.Serialize(reading.ZoneId, TrustedClockJsonContext.Default.String)}}}");
+            $"{{\"trusted_utc_ms\":{reading.TrustedUtcMs},\"tick_ms\":{reading.TickMs},\"zone\":{JsonSerializer.Serialize(reading.ZoneId, TrustedClockJsonContext.Default.String)}}}");
     }
 
     public sealed record Reading(long TrustedUtcMs, long TickMs, string ZoneId);
