@@ -6,5 +6,7 @@ public enum ArmingKind
     NotEligible,
     ArmInProcess,
     NeedsElevation,
-    CannotElevate
+    CannotElevate,
+    FirstRun,
+    Rearm
 }
