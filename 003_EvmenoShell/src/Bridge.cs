@@ -396,12 +396,12 @@ internal sealed class Bridge
         catch (Exception ex) { ok = false; error = ex.Message; }
         // The seq is echoed back, which lets the page match this reply to its pending call when
         // several are in flight.
-        _core.PostWebMessageAsJson(JsonSerializer.Serialize(new { __evmeno = true, seq, ok, result, error }));
+        _core.PostWebMessageAsJson(JsonSerializer.Serialize(new { __evmenoReply = true, seq, ok, result, error }));
     }
 
     /// <summary>Pushes an event the page applies without asking.</summary>
     private void Emit(string @event, object? payload) =>
-        _core.PostWebMessageAsJson(JsonSerializer.Serialize(new { __evmeno = true, @event, payload }));
+        _core.PostWebMessageAsJson(JsonSerializer.Serialize(new { __evmenoEvent = true, @event, payload }));
 
     private static object RootStateJson(Evmeno.Desktop.Core.RootState s) => s.Kind switch
     {
@@ -776,7 +776,7 @@ internal sealed class Bridge
         if (plan is null || !CheckoutPlans.Contains(plan)) return new { ok = false, reason = "error" };
         var (parse, code) = Evmeno.Desktop.Core.CouponCode.Normalize(CouponArg(couponArg));
         // A malformed coupon is answered exactly like one the server does not know.
-        if (parse == Evmeno.Desktop.Core.CouponParse.Invalid) return new { ok = false, reason = "coupon", code = "coupon_unknown" };
+        if (parse == Evmeno.Desktop.Core.CouponParse.Malformed) return new { ok = false, reason = "coupon", code = "coupon_unknown" };
         var token = Token();
         if (string.IsNullOrEmpty(token)) return new { ok = false, reason = "error" };
         var q = await _api.QuoteCheckoutAsync(token, plan, code);
@@ -806,7 +806,7 @@ internal sealed class Bridge
         if (plan is null || !CheckoutPlans.Contains(plan))
             return new { ok = false, reason = "error" };
         var (parse, code) = Evmeno.Desktop.Core.CouponCode.Normalize(CouponArg(couponArg));
-        if (parse == Evmeno.Desktop.Core.CouponParse.Invalid)
+        if (parse == Evmeno.Desktop.Core.CouponParse.Malformed)
             return new { ok = false, reason = "coupon", code = "coupon_unknown" };
         var token = Token();
         if (string.IsNullOrEmpty(token)) return new { ok = false, reason = "error" };
@@ -1240,7 +1240,8 @@ internal sealed class Bridge
             Str(obj, "icon") ?? (kind == Evmeno.Desktop.Core.ModeKind.Sleep ? "moon" : "book"),
             items,
             IntOrNull(obj, "window_start_min"),
-            IntOrNull(obj, "window_end_min"));
+            IntOrNull(obj, "window_end_min"),
+            false, false, null);
 
         // With no commitment object, the default element reads as not mandatory, not lifetime and
         // 0 days.
@@ -1265,6 +1266,7 @@ internal sealed class Bridge
                 Evmeno.Desktop.Core.ModeRefusal.Busy => "busy",
                 Evmeno.Desktop.Core.ModeRefusal.Unknown => "unknown",
                 Evmeno.Desktop.Core.ModeRefusal.Full => "full",
+                Evmeno.Desktop.Core.ModeRefusal.StoreError => "io",
                 _ => "invalid",
             }};
     }

@@ -99,14 +99,14 @@ public sealed class MainForm : WinForms.Form
         {
             // Close raises FormClosing again, but the mode is now off, so this close is not
             // cancelled.
-            if (!Visible && _modes.Current.Kind == ActiveKind.Off) Close();
+            if (!Visible && _modes.Current.Kind == ActiveKind.None) Close();
         };
 
         FormClosing += (_, e) =>
         {
             // Under a lockdown the close button hides rather than closes: the process and the
             // screens are what keeps the mode running, so they must never end early.
-            if (_modes.Current.Kind != ActiveKind.Off &&
+            if (_modes.Current.Kind != ActiveKind.None &&
                 e.CloseReason == WinForms.CloseReason.UserClosing)
             {
                 // Only a close by the user is turned into a hide. Windows shutdown and other close
@@ -282,131 +282,7 @@ public sealed class MainForm : WinForms.Form
             };
 
             // evmeno.* shim -> postMessage bridge (request/response correlation + event delivery)
-            await core.AddScriptToExecuteOnDocumentCreatedAsync(
-                "(() => {\n" +
-                "  if (window.evmeno) return;\n" +
-                "  const pending = new Map();\n" +
-                "  let seq = 0;\n" +
-                "  const listeners = Object.create(null);\n" +
-                "  const wv = window.chrome && window.chrome.webview;\n" +
-                "  if (!wv) return;\n" +
-                "\n" +
-                "  wv.addEventListener('message', (e) => {\n" +
-                "    const m = e.data;\n" +
-                "    if (!m || typeof m !== 'object') return;\n" +
-                "    if (m.__evmenoReply) {\n" +
-                "      const p = pending.get(m.seq);\n" +
-                "      if (!p) return;\n" +
-                "      pending.delete(m.seq);\n" +
-                "      if (m.ok) p.resolve(m.result);\n" +
-                "      else p.reject(new Error(m.error || 'evmeno bridge error'));\n" +
-                "      return;\n" +
-                "    }\n" +
-                "    if (m.__evmenoEvent) {\n" +
-                "      const set = listeners[m.event];\n" +
-                "      if (set) for (const h of Array.from(set)) { try { h(m.payload); } catch (_) {} }\n" +
-                "    }\n" +
-                "  });\n" +
-                "\n" +
-                "  const invoke = (channel, args) => new Promise((resolve, reject) => {\n" +
-                "    const id = ++seq;\n" +
-                "    pending.set(id, { resolve, reject });\n" +
-                "    try { wv.postMessage({ __evmeno: true, seq: id, channel, args }); }\n" +
-                "    catch (err) { pending.delete(id); reject(err); }\n" +
-                "  });\n" +
-                "\n" +
-                "  const on = (event, handler) => {\n" +
-                "    (listeners[event] || (listeners[event] = new Set())).add(handler);\n" +
-                "    return () => { const s = listeners[event]; if (s) s.delete(handler); };\n" +
-                "  };\n" +
-                "\n" +
-                "  // method -> IPC channel (mirrors preload.ts exactly)\n" +
-                "  const M = {\n" +
-                "    getAppInfo: 'app:get-info',\n" +
-                "    getMachineId: 'app:get-machine-id',\n" +
-                "    getMachineInfo: 'app:get-machine-info',\n" +
-                "    getLang: 'lang:get',\n" +
-                "    setLang: 'lang:set',\n" +
-                "    setTheme: 'theme:set',\n" +
-                "    getRootState: 'activation:root-state',\n" +
-                "    signup: 'activation:signup',\n" +
-                "    signIn: 'activation:signin',\n" +
-                "    recover: 'activation:recover',\n" +
-                "    recheckEntitlement: 'activation:recheck',\n" +
-                "    getAccount: 'account:get',\n" +
-                "    setAccountPassword: 'account:set-password',\n" +
-                "    signOut: 'account:sign-out',\n" +
-                "    forgetIdentity: 'account:forget',\n" +
-                "    redeemKey: 'account:redeem-key',\n" +
-                "    pickAvatarSource: 'avatar:pick-source',\n" +
-                "    applyAvatarCropForSignup: 'avatar:apply-signup',\n" +
-                "    applyAvatarCropForAccount: 'avatar:apply-change',\n" +
-                "    discardAvatarSource: 'avatar:discard-source',\n" +
-                "    startCheckout: 'billing:start-checkout',\n" +
-                "    quoteCheckout: 'billing:quote',\n" +
-                "    cancelCheckoutWatch: 'billing:cancel-watch',\n" +
-                "    getTrialOffer: 'billing:trial-offer',\n" +
-                "    startTrial: 'billing:start-trial',\n" +
-                "    getSupportNoticeDone: 'notice:support-done',\n" +
-                "    markSupportNoticeDone: 'notice:support-mark',\n" +
-                "    getStatus: 'status:get',\n" +
-                "    getPcPolicy: 'pc:get-policy',\n" +
-                "    getPcUsageToday: 'pc:get-usage-today',\n" +
-                "    getPcUsageWeek: 'pc:get-usage-week',\n" +
-                "    submitUninstallVerify: 'uninstall:verify',\n" +
-                "    cancelUninstallVerify: 'uninstall:verify-cancel',\n" +
-                "    startProtection: 'protection:start',\n" +
-                "    getArmingState: 'protection:arming-state',\n" +
-                "    armProtection: 'protection:arm',\n" +
-                "    getPauseStatus: 'pause:status',\n" +
-                "    setPausePassword: 'pause:set-password',\n" +
-                "    pauseProtection: 'pause:pause',\n" +
-                "    resumeProtection: 'pause:resume',\n" +
-                "    getUpdateState: 'update:get-state',\n" +
-                "    checkUpdate: 'update:check',\n" +
-                "    applyUpdate: 'update:apply',\n" +
-                "    installUpdate: 'update:install',\n" +
-                "    getSelfBlocks: 'self:get-blocks',\n" +
-                "    addSelfBlock: 'self:add-block',\n" +
-                "    listApps: 'apps:list',\n" +
-                "    describeApps: 'apps:describe',\n" +
-                "    getProgramLock: 'plock:get',\n" +
-                "    setProgramLock: 'plock:set',\n" +
-                "    getKeywordRules: 'keywords:get',\n" +
-                "    addKeywordRule: 'keywords:add',\n" +
-                "    deleteKeywordRule: 'keywords:delete',\n" +
-                "    deleteSelfBlock: 'self:delete-block',\n" +
-                "    exportSelfBlocks: 'self:export-blocks',\n" +
-                "    importSelfBlocks: 'self:import-blocks',\n" +
-                "    getNetwork: 'network:get',\n" +
-                "    setNetwork: 'network:set',\n" +
-                "    getReferral: 'referral:get',\n" +
-                "    getAccountDevices: 'account:devices',\n" +
-                "    forgotPassword: 'account:forgot-password',\n" +
-                "    resetPassword: 'account:reset-password',\n" +
-                "    claimReferral: 'referral:claim',\n" +
-                "    getModes: 'modes:get',\n" +
-                "    saveMode: 'modes:save',\n" +
-                "    deleteMode: 'modes:delete',\n" +
-                "    startMode: 'modes:start',\n" +
-                "    stopMode: 'modes:stop',\n" +
-                "  };\n" +
-                "\n" +
-                "  // on* method -> event channel\n" +
-                "  const E = {\n" +
-                "    onRootState: 'evt:root-state',\n" +
-                "    onStatus: 'evt:status',\n" +
-                "    onInstallProgress: 'evt:install-progress',\n" +
-                "    onUpdateState: 'evt:update-state',\n" +
-                "    onArmingState: 'evt:arming-state',\n" +
-                "    onModes: 'evt:modes',\n" +
-                "  };\n" +
-                "\n" +
-                "  const evmeno = {};\n" +
-                "  for (const name in M) { const ch = M[name]; evmeno[name] = (...args) => invoke(ch, args); }\n" +
-                "  for (const name in E) { const ev = E[name]; evmeno[name] = (handler) => on(ev, handler); }\n" +
-                "  Object.defineProperty(window, 'evmeno', { value: Object.freeze(evmeno) });\n" +
-                "})();");
+            await core.AddScriptToExecuteOnDocumentCreatedAsync(Preload.Script);
 
             // Hardening and the shim are in place before the first navigation, so the first
             // document already runs under them.
@@ -422,7 +298,7 @@ public sealed class MainForm : WinForms.Form
                 {
                     // If the self-update reports that it handled the update, the
                     // installed-component check is skipped.
-                    if (await SelfUpdate.CheckAndApplyAsync(deferToPageUpdate: true)) return;
+                    if (await SelfUpdate.CheckAndApplyAsync(relaunch: true)) return;
                     GuardianArm.UpdateInstalledIfNewer(59);
                 }
                 catch (Exception)

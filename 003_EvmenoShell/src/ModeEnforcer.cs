@@ -97,7 +97,7 @@ internal sealed class ModeEnforcer : IDisposable
         // state.
         _current = active;
 
-        if (active.Kind == ActiveKind.Off)
+        if (active.Kind == ActiveKind.None)
         {
             CloseScreens();
             // Close requests are forgotten when no mode is on, so the next mode starts every
@@ -150,13 +150,13 @@ internal sealed class ModeEnforcer : IDisposable
     private void KeepScreenInFront(ActiveMode active)
     {
         bool allowedAppInFront = false;
-        // Only a lockdown ever lifts the screens; for every other kind they stay in front. During
+        // Only a focus mode ever lifts the screens; for every other kind they stay in front. During
         // a launch grace they are lifted without looking at the foreground window.
-        if (active.Kind == ActiveKind.Lockdown && DateTime.UtcNow < _launchGraceUntil)
+        if (active.Kind == ActiveKind.Focus && DateTime.UtcNow < _launchGraceUntil)
         {
             allowedAppInFront = true;
         }
-        else if (active.Kind == ActiveKind.Lockdown)
+        else if (active.Kind == ActiveKind.Focus)
         {
             IntPtr fg = GetForegroundWindow();
             if (fg != IntPtr.Zero)
