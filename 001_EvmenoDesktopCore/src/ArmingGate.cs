@@ -66,8 +66,7 @@ public sealed class ArmingFile(string stateDir)
             if (!File.Exists(_path)) return false;
             using var doc = JsonDocument.Parse(File.ReadAllText(_path));
             return doc.RootElement.ValueKind == JsonValueKind.Object
-                && doc.RootElement.TryGetProperty("removal_password_set", out var set)
-                && set.ValueKind == JsonValueKind.True;
+                && ProgramLock.Bool(doc.RootElement, "removal_password_set");
         }
         catch (Exception e) when (e is IOException or JsonException or UnauthorizedAccessException)
         {

@@ -20,8 +20,7 @@ public static class ProtectionProbe
     {
         long now = DateTimeOffset.UtcNow.ToUnixTimeMilliseconds();
         using var doc = Read(stateDir);
-        bool Flag(string name) => doc is not null && doc.RootElement.TryGetProperty(name, out var v)
-            && v.ValueKind == JsonValueKind.True;
+        bool Flag(string name) => doc is not null && ProgramLock.Bool(doc.RootElement, name);
         bool browser = Flag("browser_policy_active");
         bool dns = Flag("system_dns_active");
         bool firewall = Flag("dns_firewall_active");
@@ -37,9 +36,7 @@ public static class ProtectionProbe
     }
 
     private static bool Running(JsonDocument? doc, long now) =>
-        doc is not null && doc.RootElement.TryGetProperty("heartbeat_ms", out var v)
-        && v.ValueKind == JsonValueKind.Number && v.TryGetInt64(out long heartbeat)
-        && Math.Abs(now - heartbeat) <= HeartbeatFreshMs;
+        doc is not null && Math.Abs(now - ProgramLock.Long(doc.RootElement, "heartbeat_ms")) <= HeartbeatFreshMs;
 
     private static JsonDocument? Read(string stateDir)
     {
