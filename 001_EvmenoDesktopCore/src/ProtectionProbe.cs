@@ -36,7 +36,8 @@ public static class ProtectionProbe
     }
 
     private static bool Running(JsonDocument? doc, long now) =>
-        doc is not null && Math.Abs(now - ProgramLock.Long(doc.RootElement, "heartbeat_ms")) <= HeartbeatFreshMs;
+        doc is not null && ProgramLock.Long(doc.RootElement, "heartbeat_ms") is var heartbeat
+        && heartbeat >= now - HeartbeatFreshMs && heartbeat <= now + HeartbeatFreshMs;
 
     private static JsonDocument? Read(string stateDir)
     {
