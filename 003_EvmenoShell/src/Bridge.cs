@@ -228,6 +228,7 @@ internal sealed class Bridge
             },
             ["protection:arming-state"] = Sync(_ => ArmingStateJson()),
             ["protection:arm"] = Sync(_ => ArmJson()),
+            ["uninstall:verify"] = async a => await UninstallJson(Arg(a, 0)),
             ["pause:status"] = async _ => PauseStatusJson(await GuardianPipe.StatusAsync()),
             ["pause:set-password"] = async a => PauseSetJson(
                 await GuardianPipe.SetPasswordAsync(Arg(a, 0).GetString() ?? "", CurrentArg(a))),
@@ -493,6 +494,23 @@ internal sealed class Bridge
             _ => "failed",
         };
         return new { kind = "arm-result", result = kindName, arming = ArmingStateJson() };
+    }
+
+    /// <summary>Removes the guardian once the server accepts the removal password.</summary>
+    private async Task<object?> UninstallJson(JsonElement arg)
+    {
+        var password = arg.ValueKind == JsonValueKind.String ? arg.GetString() ?? "" : "";
+        if (!await _api.VerifyUninstallPasswordAsync(Token(), password))
+            return new { ok = false, reason = "invalid" };
+        var result = GuardianArm.Uninstall();
+        Acted();
+        var resultName = result switch
+        {
+            GuardianArm.Result.Armed => "removed",
+            GuardianArm.Result.Declined => "declined",
+            _ => "failed",
+        };
+        return new { ok = result == GuardianArm.Result.Armed, result = resultName };
     }
 
     private static object? PauseStatusJson(JsonElement? resp) =>

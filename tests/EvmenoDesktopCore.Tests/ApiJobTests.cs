@@ -62,6 +62,19 @@ public sealed class ApiJobTests
     }
 
     [Fact]
+    public async Task UninstallPasswordIsVerifiedByTheServer()
+    {
+        _server.On("/desktop/uninstall/verify-password", 200, """{"ok":true}""");
+        Assert.True(await Api.VerifyUninstallPasswordAsync("tok", "secret"));
+        Assert.Equal("Bearer tok", _server.Sent.Last().Auth);
+        Assert.Contains("\"kind\":\"uninstall\"", _server.Sent.Last().Body);
+        _server.On("/desktop/uninstall/verify-password", 401);
+        Assert.False(await Api.VerifyUninstallPasswordAsync("tok", "secret"));
+        Assert.False(await Api.VerifyUninstallPasswordAsync("tok", ""));
+        Assert.Equal(2, _server.Sent.Count);
+    }
+
+    [Fact]
     public void RedemptionCodeChecksItsLastCharacter()
     {
         string code = "00000000001" + RedemptionCode.CheckChar("00000000001");
