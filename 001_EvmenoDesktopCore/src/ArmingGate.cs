@@ -1,5 +1,3 @@
-using System.Text.Json;
-
 namespace Evmeno.Desktop.Core;
 
 /// <summary>What the arming decision is made from, as the shell gathers it.</summary>
@@ -61,16 +59,7 @@ public sealed class ArmingFile(string stateDir)
     /// <summary>True only for <c>"removal_password_set": true</c>; a missing or torn file is false.</summary>
     public bool RemovalPasswordEverSet()
     {
-        try
-        {
-            if (!File.Exists(_path)) return false;
-            using var doc = JsonDocument.Parse(File.ReadAllText(_path));
-            return doc.RootElement.ValueKind == JsonValueKind.Object
-                && ProgramLock.Bool(doc.RootElement, "removal_password_set");
-        }
-        catch (Exception e) when (e is IOException or JsonException or UnauthorizedAccessException)
-        {
-            return false;
-        }
+        using var doc = ProtectionProbe.ReadObject(_path);
+        return doc is not null && ProgramLock.Bool(doc.RootElement, "removal_password_set");
     }
 }

@@ -19,7 +19,7 @@ public static class ProtectionProbe
     public static ProtectionSnapshot Status(string stateDir)
     {
         long now = DateTimeOffset.UtcNow.ToUnixTimeMilliseconds();
-        using var doc = Read(stateDir);
+        using var doc = ReadObject(Path.Combine(stateDir, FileName));
         bool Flag(string name) => doc is not null && ProgramLock.Bool(doc.RootElement, name);
         bool browser = Flag("browser_policy_active");
         bool dns = Flag("system_dns_active");
@@ -31,7 +31,7 @@ public static class ProtectionProbe
     /// <summary>Whether the guardian's heartbeat is within <see cref="HeartbeatFreshMs"/> of now.</summary>
     public static bool GuardianRunning(string stateDir)
     {
-        using var doc = Read(stateDir);
+        using var doc = ReadObject(Path.Combine(stateDir, FileName));
         return Running(doc, DateTimeOffset.UtcNow.ToUnixTimeMilliseconds());
     }
 
@@ -39,11 +39,11 @@ public static class ProtectionProbe
         doc is not null && ProgramLock.Long(doc.RootElement, "heartbeat_ms") is var heartbeat
         && heartbeat >= now - HeartbeatFreshMs && heartbeat <= now + HeartbeatFreshMs;
 
-    private static JsonDocument? Read(string stateDir)
+    /// <summary>A JSON object file the guardian writes; a missing, torn or non-object file is null.</summary>
+    internal static JsonDocument? ReadObject(string path)
     {
         try
         {
-            string path = Path.Combine(stateDir, FileName);
             if (!File.Exists(path)) return null;
             var doc = JsonDocument.Parse(File.ReadAllText(path));
             if (doc.RootElement.ValueKind == JsonValueKind.Object) return doc;
