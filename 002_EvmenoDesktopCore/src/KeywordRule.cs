@@ -181,8 +181,10 @@ public static class KeywordRules
             }
 
         // Order is requested ids in request order, then held promised rules the request left out.
-        // The cap keeps the first 200 of that list.
-        return accepted.Take(MaxRules).ToList();
+        // The cap keeps every rule held under a running promise, then the first of the rest that fit.
+        bool Holds(KeywordRule rule) => held.TryGetValue(rule.Id, out var was) && was.Promised(nowMs);
+        int room = MaxRules - accepted.Count(Holds);
+        return accepted.Where(rule => Holds(rule) || room-- > 0).ToList();
     }
 
     /// <summary>

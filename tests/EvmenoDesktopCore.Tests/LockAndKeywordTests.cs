@@ -61,6 +61,8 @@ public sealed class LockAndKeywordTests
         Assert.Equal((1, "casino"), (refused, Assert.Single(changed).Words[0]));
         var missing = KeywordRules.Accept([held], [], Now, out refused);
         Assert.Equal((1, held), (refused, Assert.Single(missing)));
+        var full = KeywordRules.Accept([held], Enumerable.Range(0, KeywordRules.MaxRules).Select(i => Rule($"n{i}", "poker")).ToList(), Now, out _);
+        Assert.Equal((KeywordRules.MaxRules, held), (full.Count, full[^1]));
 
         var resent = Assert.Single(KeywordRules.Accept([held], [held with { UntilMs = 0 }], Now + Day / 2, out refused));
         Assert.Equal((0, Now + Day), (refused, resent.UntilMs));
