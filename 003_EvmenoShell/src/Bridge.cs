@@ -377,9 +377,9 @@ internal sealed class Bridge
         // Anything that is not valid JSON is dropped without a reply.
         try { msg = JsonDocument.Parse(e.WebMessageAsJson).RootElement; }
         catch (JsonException) { return; }
-        // Only messages carrying the marker are handled. Anything else posted into the view is
+        // Only objects carrying the marker are handled. Anything else posted into the view is
         // ignored.
-        if (!msg.TryGetProperty("__evmeno", out _)) return;
+        if (msg.ValueKind != JsonValueKind.Object || !msg.TryGetProperty("__evmeno", out _)) return;
         var seq = msg.TryGetProperty("seq", out var s) ? s.GetInt32() : 0;
         var channel = msg.TryGetProperty("channel", out var ch) ? ch.GetString() ?? "" : "";
         // Cloned out of the document before any await: the args element view does not
