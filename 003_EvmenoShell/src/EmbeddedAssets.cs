@@ -1,14 +1,15 @@
-using System.Globalization;
 using System.IO.Compression;
 using System.Diagnostics;
 using System.Reflection;
+using System.Security.Cryptography;
 
 namespace Evmeno.Shell;
 
 /// <summary>
 /// The front end is bundled into the exe as a zip and unpacked into %LOCALAPPDATA%, then handed
-/// to WebView2 as an ordinary folder. The unpack is keyed on the archive's size, not a flat
-/// "already extracted" flag, so shipping an update picks a new folder and the old ones are pruned.
+/// to WebView2 as an ordinary folder. The unpack is keyed on a hash of the archive's bytes, not a
+/// flat "already extracted" flag, so shipping an update picks a new folder and the old ones are
+/// pruned.
 /// </summary>
 public static class EmbeddedAssets
 {
@@ -30,12 +31,12 @@ public static class EmbeddedAssets
             return null;
         }
 
-        // The folder is named after the archive's byte length in invariant digits. For example, a
-        // 1482311-byte zip unpacks to www\1482311, and any archive of that same size reuses that
-        // folder.
-        string versionDir = Path.Combine(CacheRoot, "www", archive.Length.ToString(CultureInfo.InvariantCulture));
-        // index.html also serves as the completeness marker. It is checked before extracting,
-        // after extracting and after a failure.
+        // The folder is named after the first 8 bytes of the archive's SHA-256 in hex, for example
+        // www\3FA2C0D19B7E4A60, so only an archive with the same bytes reuses that folder.
+        string versionDir = Path.Combine(CacheRoot, "www", Convert.ToHexString(SHA256.HashData(archive), 0, 8));
+        archive.Position = 0;
+        // index.html also serves as the completeness marker. It is checked before and after
+        // extracting, and removed after a failure.
         string marker = Path.Combine(versionDir, "index.html");
 
         // Sweep siblings always, not just on a fresh extract: every build with a different archive
@@ -67,9 +68,18 @@ public static class EmbeddedAssets
         }
         catch (Exception error) when (error is IOException or UnauthorizedAccessException or InvalidDataException)
         {
-            // A failure part-way still counts as success if index.html made it out. Otherwise the
-            // caller gets null.
-            return File.Exists(marker) ? versionDir : null;
+            // A failure part-way leaves the folder incomplete, even when index.html made it out. The
+            // marker is removed so a later run extracts again, and the caller gets null.
+            try
+            {
+                File.Delete(marker);
+            }
+            catch (Exception cleanup) when (cleanup is IOException or UnauthorizedAccessException)
+            {
+                // Left in place; nothing more can be done from here.
+            }
+
+            return null;
         }
     }
 
@@ -85,7 +95,8 @@ public static class EmbeddedAssets
             return null;
         }
 
-        string versionDir = Path.Combine(CacheRoot, "guardian", executable.Length.ToString(CultureInfo.InvariantCulture));
+        string versionDir = Path.Combine(CacheRoot, "guardian", Convert.ToHexString(SHA256.HashData(executable), 0, 8));
+        executable.Position = 0;
         string path = Path.Combine(versionDir, "CFService.exe");
         PruneSiblingsExcept(Path.Combine(CacheRoot, "guardian"), versionDir);
         // The length check catches a copy that was cut short. Such a copy sits in the right folder
@@ -106,8 +117,9 @@ public static class EmbeddedAssets
         catch (Exception error) when (error is IOException or UnauthorizedAccessException)
         {
             // Writing fails if the existing file is locked, for example while that copy is
-            // running. In that case the file already on disk is returned as it is.
-            return File.Exists(path) ? path : null;
+            // running. In that case the file already on disk is returned when it is whole; a copy
+            // cut short part-way is not.
+            return File.Exists(path) && new FileInfo(path).Length == executable.Length ? path : null;
         }
     }
 
@@ -143,7 +155,8 @@ public static class EmbeddedAssets
                 return false; // not armed at all -- that's ARMING, not updating
             }
 
-            string? bundledPath = ExtractGuardian();
+            // The image compared is the one Arm deploys.
+            string? bundledPath = GuardianArm.BundledExePath();
             if (bundledPath == null)
             {
                 return false;
