@@ -201,10 +201,10 @@ public static class BlockMirror
         var lifetime = row.Mandatory && row.Lifetime;
         // An end time is kept only for a mandatory, non-lifetime row whose end is still in the
         // future. Otherwise the row restores as a plain block.
-        var minutes = row.Mandatory && !row.Lifetime && row.UntilMs is { } u && u > nowMs;
+        var dated = row.Mandatory && !row.Lifetime && row.UntilMs is { } u && u > nowMs;
         // createdAtMs gets the same floor as the mirror's own timestamps.
-        return new BlockItem(id, value, lifetime || minutes, lifetime,
-            minutes ? row.UntilMs : null, row.CreatedAtMs < 0 ? 0 : row.CreatedAtMs, row.Match,
+        return new BlockItem(id, value, lifetime || dated, lifetime,
+            dated ? row.UntilMs : null, row.CreatedAtMs < 0 ? 0 : row.CreatedAtMs, row.Match,
             daily, row.Section == BlockSection.Extensions ? null : row.Schedule);
     }
 

@@ -9,14 +9,14 @@ public sealed record MachineInfoWire(
 public static class MachineFacts
 {
     // The id shown for this PC: its HWID, masked.
-    public static string WindowId(string hwid)
+    public static string MachineId(string hwid)
     {
         // A null hwid is rejected here, before it reaches Mask.
         ArgumentNullException.ThrowIfNull(hwid);
         return MachineIdentity.Mask(hwid);
     }
 
-    public static MachineInfoWire WindowInfo(string machineName)
+    public static MachineInfoWire MachineInfo(string machineName)
     {
         ArgumentNullException.ThrowIfNull(machineName);
         // The name is passed through as given and becomes the wire "hostname".

@@ -50,8 +50,7 @@ public sealed class SelfBlockService
         var now = _now();
         // The commitment is resolved before anything is written. If it cannot be turned into a
         // lock, the add is refused as Invalid and the files stay as they were.
-        var lock_ = SelfBlocks.TryToCommitment(commitment, now, out var c);
-        if (!lock_) return BlockAddResult.Refuse(BlockAddFailure.Invalid);
+        if (!SelfBlocks.TryToCommitment(commitment, now, out var c)) return BlockAddResult.Refuse(BlockAddFailure.Invalid);
 
         // Any commitment makes the item mandatory. DailyMinutes is kept only for TimeLimits, and an
         // Extensions item never keeps a schedule.
@@ -95,8 +94,7 @@ public sealed class SelfBlockService
     {
         ArgumentNullException.ThrowIfNull(values);
         var now = _now();
-        var lock_ = SelfBlocks.TryToCommitment(commitment, now, out var c);
-        if (!lock_) return BlockImportResult.Fail(BlockAddFailure.Invalid);
+        if (!SelfBlocks.TryToCommitment(commitment, now, out var c)) return BlockImportResult.Fail(BlockAddFailure.Invalid);
 
         var set = _store.Load();
         // This copy grows with each accepted line, so a value repeated inside the document is

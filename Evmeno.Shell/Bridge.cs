@@ -168,8 +168,8 @@ internal sealed class Bridge
         _handlers = new(StringComparer.Ordinal)
         {
             ["app:get-info"] = Sync(_ => new { version = AppVersion, platform = "win32" }),
-            ["app:get-machine-id"] = Sync(_ => Evmeno.Desktop.Core.MachineFacts.WindowId(Evmeno.Desktop.Core.MachineIdentity.Hwid())),
-            ["app:get-machine-info"] = Sync(_ => Evmeno.Desktop.Core.MachineFacts.WindowInfo(Evmeno.Desktop.Core.MachineIdentity.MachineName())),
+            ["app:get-machine-id"] = Sync(_ => Evmeno.Desktop.Core.MachineFacts.MachineId(Evmeno.Desktop.Core.MachineIdentity.Hwid())),
+            ["app:get-machine-info"] = Sync(_ => Evmeno.Desktop.Core.MachineFacts.MachineInfo(Evmeno.Desktop.Core.MachineIdentity.MachineName())),
             ["lang:get"] = Sync(_ => ReadLang()),
             ["lang:set"] = Sync(a => { WriteLang(Arg(a, 0).GetString() ?? "ar"); return null; }),
             ["theme:set"] = Sync(a => { SetTheme(Arg(a, 0)); return null; }),
