@@ -13,7 +13,7 @@ public static class InstallPaths
         // falls back to the fixed path.
         get
         {
-            var pf = System.Environment.GetFolderPath(System.Environment.SpecialFolder.ProgramFiles);
+            var pf = Environment.GetFolderPath(Environment.SpecialFolder.ProgramFiles);
             if (string.IsNullOrWhiteSpace(pf)) pf = @"C:\Program Files";
             return Path.Combine(pf, "Evmeno", "Guard");
         }

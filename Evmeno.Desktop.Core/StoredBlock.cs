@@ -3,4 +3,4 @@ namespace Evmeno.Desktop.Core;
 /// <summary>One blocked item, unframed (#3009): the match is part of what is blocked,
 /// not a formatting side-channel.</summary>
 public sealed record StoredBlock(string Id, string Value, long CreatedAt,
-    AppMatch Match, int? DailyMinutes = null, Evmeno.Desktop.Core.ItemSchedule? Schedule = null);
+    AppMatch Match, int? DailyMinutes = null, ItemSchedule? Schedule = null);

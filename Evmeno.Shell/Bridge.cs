@@ -16,7 +16,7 @@ internal sealed class Bridge
     private readonly IWin32Window? _owner;
     private readonly Dictionary<string, Func<JsonElement, Task<object?>>> _handlers;
 
-    private readonly Evmeno.Desktop.Core.SelfBlockService _blocks;
+    private readonly SelfBlockService _blocks;
     private const int MaxDescribedValues = 1000;
 
     private const int PollActiveMs = 3000;
@@ -24,18 +24,18 @@ internal sealed class Bridge
     private const int PollFastMs = 3000;
     private const long CheckoutWatchMs = 180_000;
 
-    private readonly Evmeno.Desktop.Core.LicenseStore _license;
-    private readonly Evmeno.Desktop.Core.Entitlement _entitlement;
+    private readonly LicenseStore _license;
+    private readonly Entitlement _entitlement;
     private readonly AvatarService _avatar;
-    private readonly Evmeno.Desktop.Core.DashboardFeed _dashboard;
+    private readonly DashboardFeed _dashboard;
     private long _checkoutWatchUntil;
 
-    public event Action<Evmeno.Desktop.Core.WindowTheme>? ThemeChanged;
+    public event Action<WindowTheme>? ThemeChanged;
 
-    private readonly string _stateDir = Evmeno.Desktop.Core.SelfBlockStore.DefaultStateDir;
-    private readonly Evmeno.Desktop.Core.ApiClient _api = new(null, null, 59);
+    private readonly string _stateDir = SelfBlockStore.DefaultStateDir;
+    private readonly ApiClient _api = new(null, null, 59);
     private readonly System.Windows.Forms.Timer _settle = new();
-    private readonly Evmeno.Desktop.Core.ThemeRecord _theme = new(ShellPrefs.Folder);
+    private readonly ThemeRecord _theme = new(ShellPrefs.Folder);
 
     public void StartBroadcasts()
     {
@@ -50,7 +50,7 @@ internal sealed class Bridge
     }
 
     private static readonly string BroadcastCursorFile =
-        System.IO.Path.Combine(ShellPrefs.Folder, "broadcasts-after.txt");
+        Path.Combine(ShellPrefs.Folder, "broadcasts-after.txt");
     private const int BroadcastFirstPollMs = 20_000;
     private const int BroadcastPollMs = 300_000;
     private const int BalloonMs = 15_000;
@@ -147,13 +147,13 @@ internal sealed class Bridge
     {
         _core = core;
         _owner = owner;
-        _blocks = new Evmeno.Desktop.Core.SelfBlockService(new Evmeno.Desktop.Core.SelfBlockStore(_stateDir));
-        _license = new Evmeno.Desktop.Core.LicenseStore(_stateDir);
-        _entitlement = new Evmeno.Desktop.Core.Entitlement(
-            _api, _license, Evmeno.Desktop.Core.MachineIdentity.Hwid(),
-            Evmeno.Desktop.Core.MachineIdentity.MachineName());
-        _avatar = new AvatarService(_api, new Evmeno.Desktop.Core.AvatarCache(_stateDir), owner);
-        _dashboard = new Evmeno.Desktop.Core.DashboardFeed(
+        _blocks = new SelfBlockService(new SelfBlockStore(_stateDir));
+        _license = new LicenseStore(_stateDir);
+        _entitlement = new Entitlement(
+            _api, _license, MachineIdentity.Hwid(),
+            MachineIdentity.MachineName());
+        _avatar = new AvatarService(_api, new AvatarCache(_stateDir), owner);
+        _dashboard = new DashboardFeed(
             () => ArmingStateJson(),
             () => UpdateStateJson(),
             () => ProtectionProbe.Status(_stateDir),
@@ -168,8 +168,8 @@ internal sealed class Bridge
         _handlers = new(StringComparer.Ordinal)
         {
             ["app:get-info"] = Sync(_ => new { version = AppVersion, platform = "win32" }),
-            ["app:get-machine-id"] = Sync(_ => Evmeno.Desktop.Core.MachineFacts.MachineId(Evmeno.Desktop.Core.MachineIdentity.Hwid())),
-            ["app:get-machine-info"] = Sync(_ => Evmeno.Desktop.Core.MachineFacts.MachineInfo(Evmeno.Desktop.Core.MachineIdentity.MachineName())),
+            ["app:get-machine-id"] = Sync(_ => MachineFacts.MachineId(MachineIdentity.Hwid())),
+            ["app:get-machine-info"] = Sync(_ => MachineFacts.MachineInfo(MachineIdentity.MachineName())),
             ["lang:get"] = Sync(_ => ReadLang()),
             ["lang:set"] = Sync(a => { WriteLang(Arg(a, 0).GetString() ?? "ar"); return null; }),
             ["theme:set"] = Sync(a => { SetTheme(Arg(a, 0)); return null; }),
@@ -297,8 +297,8 @@ internal sealed class Bridge
             ["billing:start-trial"] = async _ => new { ok = await _api.StartTrialAsync(Token() ?? "") },
             // The support notice's own acknowledgement, so it is shown once. Owned by the
             // protection, not the web view's storage.
-            ["notice:support-done"] = Sync(_ => (object)Evmeno.Desktop.Core.SupportNotice.IsDone(Evmeno.Desktop.Core.SelfBlockStore.DefaultStateDir)),
-            ["notice:support-mark"] = Sync(_ => (object)Evmeno.Desktop.Core.SupportNotice.MarkDone(Evmeno.Desktop.Core.SelfBlockStore.DefaultStateDir)),
+            ["notice:support-done"] = Sync(_ => SupportNotice.IsDone(SelfBlockStore.DefaultStateDir)),
+            ["notice:support-mark"] = Sync(_ => SupportNotice.MarkDone(SelfBlockStore.DefaultStateDir)),
             ["update:get-state"] = Sync(_ => UpdateStateJson()),
             // The manifest request, the signature check, the download and the swap
             // are done by the protection's own updater. The view is read from the
@@ -404,7 +404,7 @@ internal sealed class Bridge
     private void Emit(string @event, object? payload) =>
         _core.PostWebMessageAsJson(JsonSerializer.Serialize(new { __evmenoEvent = true, @event, payload }));
 
-    private static object RootStateJson(Evmeno.Desktop.Core.RootState s) => s.Kind switch
+    private static object RootStateJson(RootState s) => s.Kind switch
     {
         "unidentified" => new { kind = "unidentified", gate = s.Gate },
         "offline" => new { kind = "offline", license = LicenseJson(s.License), lastGood = s.LastGood },
@@ -413,7 +413,7 @@ internal sealed class Bridge
 
     /// <summary>What a page may hold about a license — never the credential itself, which exists
     /// only as the masked evidence the page shows and in the desktop's own private record.</summary>
-    private static object? LicenseJson(Evmeno.Desktop.Core.LicenseStatusView? v) =>
+    private static object? LicenseJson(LicenseStatusView? v) =>
         v is null ? null : new
         {
             state = v.State,
@@ -423,7 +423,7 @@ internal sealed class Bridge
             email = v.Email,
         };
 
-    private static object OutcomeJson(Evmeno.Desktop.Core.ActivateOutcome o) =>
+    private static object OutcomeJson(ActivateOutcome o) =>
         o.Ok ? new { ok = true, reason = (string?)null } : new { ok = false, reason = o.Reason };
 
     /// <summary>The update state as the page reads it: the protection's own file, not a value
@@ -433,7 +433,7 @@ internal sealed class Bridge
     {
         // The state file is read against the running version and the current clock. The same file
         // can read differently after an upgrade or as time passes.
-        var state = new Evmeno.Desktop.Core.UpdateStateFile(_stateDir).Read(AppVersion, Now());
+        var state = new UpdateStateFile(_stateDir).Read(AppVersion, Now());
         return new
         {
             status = state.Status,
@@ -447,9 +447,9 @@ internal sealed class Bridge
         };
     }
 
-    private Evmeno.Desktop.Core.ArmingFacts GatherArmingFacts() => new(
+    private ArmingFacts GatherArmingFacts() => new(
         true, GuardianArm.BundledExists,
-        new Evmeno.Desktop.Core.ArmingFile(_stateDir).RemovalPasswordEverSet(),
+        new ArmingFile(_stateDir).RemovalPasswordEverSet(),
         _license.LoadLicense() is not null,
         ProtectionProbe.GuardianRunning(_stateDir),
         ProtectionProbe.Elevated(), ProtectionProbe.CanElevate());
@@ -457,10 +457,10 @@ internal sealed class Bridge
     /// <summary>The arming decision as the page reads it.</summary>
     private object? ArmingStateJson()
     {
-        var decision = Evmeno.Desktop.Core.ArmingGate.Decide(GatherArmingFacts());
-        return decision.Kind is Evmeno.Desktop.Core.ArmingKind.NotEligible
-            ? new { kind = "not_eligible", blocker = Evmeno.Desktop.Core.ArmingGate.BlockerWire(decision.Blocker!.Value) }
-            : new { kind = Evmeno.Desktop.Core.ArmingGate.KindWire(decision.Kind) };
+        var decision = ArmingGate.Decide(GatherArmingFacts());
+        return decision.Kind is ArmingKind.NotEligible
+            ? new { kind = "not_eligible", blocker = ArmingGate.BlockerWire(decision.Blocker!.Value) }
+            : new { kind = ArmingGate.KindWire(decision.Kind) };
     }
 
     /// <summary>Arms silently when the gate allows it. A declined prompt is recorded so it is
@@ -468,8 +468,8 @@ internal sealed class Bridge
     public void MaybeAutoArm()
     {
         if (GuardianArm.AutoArmRecentlyDeclined()) return;
-        var kind = Evmeno.Desktop.Core.ArmingGate.Decide(GatherArmingFacts()).Kind;
-        if (kind is not (Evmeno.Desktop.Core.ArmingKind.FirstRun or Evmeno.Desktop.Core.ArmingKind.Rearm)) return;
+        var kind = ArmingGate.Decide(GatherArmingFacts()).Kind;
+        if (kind is not (ArmingKind.FirstRun or ArmingKind.Rearm)) return;
         // Only FirstRun or Rearm reach the arm call. A decline is recorded so the prompt is held
         // back. A plain failure is not recorded, so the next eligible call tries again.
         var result = GuardianArm.Arm();
@@ -479,10 +479,10 @@ internal sealed class Bridge
 
     private object? ArmJson()
     {
-        var kind = Evmeno.Desktop.Core.ArmingGate.Decide(GatherArmingFacts()).Kind;
+        var kind = ArmingGate.Decide(GatherArmingFacts()).Kind;
         // When arming is not allowed, the page gets the plain arming state back instead of an
         // arm-result. It must handle both shapes.
-        if (kind is not (Evmeno.Desktop.Core.ArmingKind.FirstRun or Evmeno.Desktop.Core.ArmingKind.Rearm))
+        if (kind is not (ArmingKind.FirstRun or ArmingKind.Rearm))
             return ArmingStateJson();
         var result = GuardianArm.Arm();
         if (result == GuardianArm.Result.Armed) Acted();
@@ -589,10 +589,10 @@ internal sealed class Bridge
         if (args.ValueKind != JsonValueKind.Array || args.GetArrayLength() == 0)
             return new { ok = false, reason = "invalid" };
         var item = args[0];
-        if (!Evmeno.Desktop.Core.BlockWire.TryParseSection(Str(item, "section"), out var section))
+        if (!BlockWire.TryParseSection(Str(item, "section"), out var section))
             return new { ok = false, reason = "invalid" };
         var value = Str(item, "value") ?? "";
-        var match = Evmeno.Desktop.Core.BlockWire.ParseMatch(Str(item, "match"));
+        var match = BlockWire.ParseMatch(Str(item, "match"));
         // Present but not a minutes number is refused.
         int? dailyMinutes = null;
         // An absent dailyMinutes means no daily limit.
@@ -602,16 +602,16 @@ internal sealed class Bridge
                 return new { ok = false, reason = "invalid" };
             dailyMinutes = daily;
         }
-        var schedule = Evmeno.Desktop.Core.ItemSchedule.Of(
+        var schedule = ItemSchedule.Of(
             OptInt(item, "daysMask"), OptInt(item, "windowStartMin"), OptInt(item, "windowEndMin"));
         // The added item is never mandatory or lifetime. A commitment only comes through the
         // optional second argument.
-        var input = new Evmeno.Desktop.Core.BlockInput(section, value, match, false, false, 0, dailyMinutes, schedule);
-        Evmeno.Desktop.Core.CommitmentInput? start = null;
+        var input = new BlockInput(section, value, match, false, false, 0, dailyMinutes, schedule);
+        CommitmentInput? start = null;
         if (args.GetArrayLength() > 1 && args[1].ValueKind == JsonValueKind.Object)
         {
             var c = args[1];
-            start = new Evmeno.Desktop.Core.CommitmentInput(Bool(c, "mandatory"), Bool(c, "lifetime"), Int(c, "days"));
+            start = new CommitmentInput(Bool(c, "mandatory"), Bool(c, "lifetime"), Int(c, "days"));
         }
         var result = _blocks.Add(input, start);
         return result.Ok ? new { ok = true, reason = (string?)null } : new { ok = false, reason = (string?)Wire(result.Failure!.Value) };
@@ -621,7 +621,7 @@ internal sealed class Bridge
     {
         // Deletion needs both the section and the value, so fewer than two arguments is refused.
         if (args.ValueKind != JsonValueKind.Array || args.GetArrayLength() < 2) return new { ok = false };
-        if (!Evmeno.Desktop.Core.BlockWire.TryParseSection(args[0].GetString(), out var section))
+        if (!BlockWire.TryParseSection(args[0].GetString(), out var section))
             return new { ok = false };
         return new { ok = _blocks.Delete(section, args[1].GetString() ?? "") };
     }
@@ -629,14 +629,14 @@ internal sealed class Bridge
     /// <summary>Writes the section's whole set where the user chose, one value per line.</summary>
     private object? ExportBlocks(JsonElement args)
     {
-        if (!Evmeno.Desktop.Core.BlockWire.TryParseSection(Arg(args, 0).GetString(), out var section))
+        if (!BlockWire.TryParseSection(Arg(args, 0).GetString(), out var section))
             return new { ok = false, reason = "invalid" };
         var values = _blocks.Export(section);
         if (values is null) return new { ok = false, reason = "invalid" };
 
         using var dialog = new SaveFileDialog
         {
-            FileName = Evmeno.Desktop.Core.BlockTextFile.ExportFileName(section),
+            FileName = BlockTextFile.ExportFileName(section),
             Filter = "Text|*.txt",
             DefaultExt = "txt",
             AddExtension = true,
@@ -646,7 +646,7 @@ internal sealed class Bridge
         try
         {
             // The export is written as UTF-8 without a byte-order mark.
-            File.WriteAllText(dialog.FileName, Evmeno.Desktop.Core.BlockTextFile.FormatExport(values), new System.Text.UTF8Encoding(false));
+            File.WriteAllText(dialog.FileName, BlockTextFile.FormatExport(values), new System.Text.UTF8Encoding(false));
             return new { ok = true };
         }
         catch (Exception e) when (e is IOException or UnauthorizedAccessException)
@@ -659,16 +659,16 @@ internal sealed class Bridge
     /// file.</summary>
     private object? ImportBlocks(JsonElement args)
     {
-        if (!Evmeno.Desktop.Core.BlockWire.TryParseSection(Arg(args, 0).GetString(), out var section))
+        if (!BlockWire.TryParseSection(Arg(args, 0).GetString(), out var section))
             return new { ok = false, reason = "invalid" };
 
         // The commitment is checked once, before the file is chosen.
-        Evmeno.Desktop.Core.CommitmentInput? commitmentInput = null;
+        CommitmentInput? commitmentInput = null;
         // A missing or non-object second argument means no commitment. TryToCommitment still
         // judges that case.
         if (Arg(args, 1) is { ValueKind: JsonValueKind.Object } c)
-            commitmentInput = new Evmeno.Desktop.Core.CommitmentInput(Bool(c, "mandatory"), Bool(c, "lifetime"), Int(c, "days"));
-        if (!Evmeno.Desktop.Core.SelfBlocks.TryToCommitment(commitmentInput, Now(), out var commitment))
+            commitmentInput = new CommitmentInput(Bool(c, "mandatory"), Bool(c, "lifetime"), Int(c, "days"));
+        if (!SelfBlocks.TryToCommitment(commitmentInput, Now(), out var commitment))
             return new { ok = false, reason = "invalid" };
 
         // The dialog opens only after the commitment passed, so a refused request never asks for a
@@ -682,17 +682,17 @@ internal sealed class Bridge
         {
             return new { ok = false, reason = "io", message = e.Message };
         }
-        var values = Evmeno.Desktop.Core.BlockTextFile.ParseImport(text);
+        var values = BlockTextFile.ParseImport(text);
         if (values is null) return new { ok = false, reason = "invalid" };
 
         // The whole file goes in under the one commitment checked above.
         var result = _blocks.Import(section, values, commitmentInput);
         return result.Ok
             ? (object)new { ok = true }
-            : new { ok = false, reason = result.Failure == Evmeno.Desktop.Core.BlockAddFailure.Io ? "io" : "invalid" };
+            : new { ok = false, reason = result.Failure == BlockAddFailure.Io ? "io" : "invalid" };
     }
 
-    private static object ToJson(Evmeno.Desktop.Core.BlockSet set) => new
+    private static object ToJson(BlockSet set) => new
     {
         websites = set.Sites.Select(ToJson),
         apps = set.Apps.Select(ToJson),
@@ -702,7 +702,7 @@ internal sealed class Bridge
         timeLimits = set.TimeLimits.Select(ToJson),
     };
 
-    private static object ToJson(Evmeno.Desktop.Core.BlockItem i) => new
+    private static object ToJson(BlockItem i) => new
     {
         id = i.Id,
         value = i.Value,
@@ -710,7 +710,7 @@ internal sealed class Bridge
         lifetime = i.Lifetime,
         until = i.Until,
         createdAt = i.CreatedAt,
-        match = Evmeno.Desktop.Core.BlockWire.Wire(i.Match),
+        match = BlockWire.Wire(i.Match),
         dailyMinutes = i.DailyMinutes,
         daysMask = i.Schedule?.DaysMask,
         windowStartMin = i.Schedule?.WindowStartMin,
@@ -726,7 +726,7 @@ internal sealed class Bridge
     private static string? CurrentArg(JsonElement args) =>
         Arg(args, 1).ValueKind==JsonValueKind.String? Arg(args, 1).GetString():null;
 
-    private static object? PasswordJson(Evmeno.Desktop.Core.PasswordResult r) =>
+    private static object? PasswordJson(PasswordResult r) =>
         r.Ok ? new { ok = true } : new { ok = false, reason = r.Reason };
 
     private async Task<object?> SignOut()
@@ -768,7 +768,7 @@ internal sealed class Bridge
         CropArg(Arg(args, 0)) is not { } crop ? new { ok = false, reason = "io" }
             : ApplyJson(await _avatar.ApplyForAccount(crop, Token()));
 
-    private static Evmeno.Desktop.Core.AvatarCropInput? CropArg(JsonElement o)
+    private static AvatarCropInput? CropArg(JsonElement o)
     {
         if (o.ValueKind != JsonValueKind.Object) return null;
         // All five integers must be present. Any missing or non-integer field refuses the crop,
@@ -776,7 +776,7 @@ internal sealed class Bridge
         return IntField(o, "x", out var x) && IntField(o, "y", out var y)
             && IntField(o, "edge", out var edge)
             && IntField(o, "ref_width", out var rw) && IntField(o, "ref_height", out var rh)
-            ? new Evmeno.Desktop.Core.AvatarCropInput(x, y, edge, rw, rh)
+            ? new AvatarCropInput(x, y, edge, rw, rh)
             : null;
     }
 
@@ -792,9 +792,9 @@ internal sealed class Bridge
         // The order of checks keeps network calls to a minimum. An unknown plan, a malformed
         // coupon or a missing session never reaches the server.
         if (plan is null || !CheckoutPlans.Contains(plan)) return new { ok = false, reason = "error" };
-        var (parse, code) = Evmeno.Desktop.Core.CouponCode.Normalize(CouponArg(couponArg));
+        var (parse, code) = CouponCode.Normalize(CouponArg(couponArg));
         // A malformed coupon is answered exactly like one the server does not know.
-        if (parse == Evmeno.Desktop.Core.CouponParse.Malformed) return new { ok = false, reason = "coupon", code = "coupon_unknown" };
+        if (parse == CouponParse.Malformed) return new { ok = false, reason = "coupon", code = "coupon_unknown" };
         var token = Token();
         if (string.IsNullOrEmpty(token)) return new { ok = false, reason = "error" };
         var q = await _api.QuoteCheckoutAsync(token, plan, code);
@@ -823,8 +823,8 @@ internal sealed class Bridge
     {
         if (plan is null || !CheckoutPlans.Contains(plan))
             return new { ok = false, reason = "error" };
-        var (parse, code) = Evmeno.Desktop.Core.CouponCode.Normalize(CouponArg(couponArg));
-        if (parse == Evmeno.Desktop.Core.CouponParse.Malformed)
+        var (parse, code) = CouponCode.Normalize(CouponArg(couponArg));
+        if (parse == CouponParse.Malformed)
             return new { ok = false, reason = "coupon", code = "coupon_unknown" };
         var token = Token();
         if (string.IsNullOrEmpty(token)) return new { ok = false, reason = "error" };
@@ -883,10 +883,10 @@ internal sealed class Bridge
     private async Task<object?> RedeemKey(string? raw)
     {
         if (string.IsNullOrWhiteSpace(raw)) return new { ok = false, reason = "invalid_code" };
-        var code = Evmeno.Desktop.Core.RedemptionCode.Normalize(raw);
+        var code = RedemptionCode.Normalize(raw);
         // The check character is verified locally, so a mistyped code is refused without a network
         // call.
-        if (code is null || !Evmeno.Desktop.Core.RedemptionCode.VerifyCheckChar(code))
+        if (code is null || !RedemptionCode.VerifyCheckChar(code))
             return new { ok = false, reason = "invalid_code" };
         var token = Token();
         if (string.IsNullOrEmpty(token)) return new { ok = false, reason = "error" };
@@ -927,13 +927,13 @@ internal sealed class Bridge
             ? n
             : null;
 
-    private static string Wire(Evmeno.Desktop.Core.BlockAddFailure f) => f switch
+    private static string Wire(BlockAddFailure f) => f switch
     {
-        Evmeno.Desktop.Core.BlockAddFailure.Invalid => "invalid",
-        Evmeno.Desktop.Core.BlockAddFailure.Unsafe => "unsafe",
-        Evmeno.Desktop.Core.BlockAddFailure.Broad => "broad",
-        Evmeno.Desktop.Core.BlockAddFailure.Full => "full",
-        Evmeno.Desktop.Core.BlockAddFailure.Io => "io",
+        BlockAddFailure.Invalid => "invalid",
+        BlockAddFailure.Unsafe => "unsafe",
+        BlockAddFailure.Broad => "broad",
+        BlockAddFailure.Full => "full",
+        BlockAddFailure.Io => "io",
         _ => "invalid",
     };
 
@@ -941,8 +941,8 @@ internal sealed class Bridge
     internal static string CurrentLang() => ReadLang();
 
     private static readonly string AppVersion = AppInfo.Version;
-    private static readonly string LangFile = System.IO.Path.Combine(
-        System.Environment.GetFolderPath(System.Environment.SpecialFolder.LocalApplicationData),
+    private static readonly string LangFile = Path.Combine(
+        Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),
         "EvmenoDesktop", "lang.txt");
     private static readonly HashSet<string> CheckoutPlans = new(StringComparer.Ordinal) { "monthly", "yearly" };
 
@@ -970,10 +970,10 @@ internal sealed class Bridge
 
     /// <summary>The accepted state, read from the guardian-written file. Absent until the
     /// guardian has accepted one.</summary>
-    private static Evmeno.Desktop.Core.ProgramLock.State? AcceptedProgramLock()
+    private static ProgramLock.State? AcceptedProgramLock()
     {
-        var accepted = ReadFile(Path.Combine(Evmeno.Desktop.Core.InstallPaths.Directory, "program-lock.json"));
-        return accepted is null ? null : Evmeno.Desktop.Core.ProgramLock.ParseState(accepted);
+        var accepted = ReadFile(Path.Combine(InstallPaths.Directory, "program-lock.json"));
+        return accepted is null ? null : ProgramLock.ParseState(accepted);
     }
 
     /// <summary>
@@ -982,12 +982,12 @@ internal sealed class Bridge
     /// </summary>
     private object ProgramLockView()
     {
-        var accepted = AcceptedProgramLock() ?? Evmeno.Desktop.Core.ProgramLock.State.Off;
+        var accepted = AcceptedProgramLock() ?? ProgramLock.State.Off;
 
         // A request waiting to be accepted is announced, whether it switches the lock on or off.
         var requestText = ReadFile(ProgramLockRequestPath);
-        var request = requestText is not null ? Evmeno.Desktop.Core.ProgramLock.ParseRequest(requestText) : null;
-        var nowMs = Evmeno.Desktop.Core.TrustedClock.Now().ToUnixTimeMilliseconds();
+        var request = requestText is not null ? ProgramLock.ParseRequest(requestText) : null;
+        var nowMs = TrustedClock.Now().ToUnixTimeMilliseconds();
         // A request counts as waiting when it flips on/off, or when it stays on with a different
         // wait. Accepted on/24h with a request on/48h is waiting. Accepted off with a request off
         // is not waiting, whatever hours it carries.
@@ -1017,20 +1017,20 @@ internal sealed class Bridge
         var mandatory = on && Bool(obj, "mandatory");
         var lifetime = mandatory && Bool(obj, "lifetime");
 
-        if (!Evmeno.Desktop.Core.ProgramLock.IsValidWait(hours)) return new { ok = false, reason = "invalid" };
+        if (!ProgramLock.IsValidWait(hours)) return new { ok = false, reason = "invalid" };
         // A timed mandatory lock needs a day count from 1 to 999,999. A lifetime lock ignores
         // days.
         if (mandatory && !lifetime && (days < 1 || days > 999_999)) return new { ok = false, reason = "invalid" };
 
-        var accepted = AcceptedProgramLock() ?? Evmeno.Desktop.Core.ProgramLock.State.Off;
-        var nowMs = Evmeno.Desktop.Core.TrustedClock.Now().ToUnixTimeMilliseconds();
+        var accepted = AcceptedProgramLock() ?? ProgramLock.State.Off;
+        var nowMs = TrustedClock.Now().ToUnixTimeMilliseconds();
 
         // While the promise holds, off is refused and the wait may not be made shorter.
-        if (accepted.Promised(nowMs) && (!on || Evmeno.Desktop.Core.ProgramLock.IsShorter(hours, accepted.WaitHours))) {
+        if (accepted.Promised(nowMs) && (!on || ProgramLock.IsShorter(hours, accepted.WaitHours))) {
             return new { ok = false, reason = "promised" };
         }
 
-        var request = new Evmeno.Desktop.Core.ProgramLock.Request(
+        var request = new ProgramLock.Request(
             on,
             hours,
             mandatory,
@@ -1038,7 +1038,7 @@ internal sealed class Bridge
             days,
             mandatory ? Now() : 0);
 
-        return !WriteFile(ProgramLockRequestPath, Evmeno.Desktop.Core.ProgramLock.WriteRequest(request))
+        return !WriteFile(ProgramLockRequestPath, ProgramLock.WriteRequest(request))
             ? new { ok = false, reason = (string?)"io" }
             : new { ok = true, reason = (string?)null };
     }
@@ -1050,24 +1050,24 @@ internal sealed class Bridge
     /// The accepted ruleset as this device currently enforces it — never what this shell
     /// wrote. A file this build cannot read decodes to empty here, not to an error.
     /// </summary>
-    private static IReadOnlyList<Evmeno.Desktop.Core.KeywordRule> AcceptedKeywordRules()
+    private static IReadOnlyList<KeywordRule> AcceptedKeywordRules()
     {
-        var accepted = ReadFile(Path.Combine(Evmeno.Desktop.Core.InstallPaths.Directory, "keyword-rules.json"));
+        var accepted = ReadFile(Path.Combine(InstallPaths.Directory, "keyword-rules.json"));
         return accepted is null
             ? []
-            : Evmeno.Desktop.Core.KeywordRules.Parse(accepted) ?? [];
+            : KeywordRules.Parse(accepted) ?? [];
     }
 
     /// <summary>
     /// The whole set this shell is asking for: the request if there is a readable one, else the
     /// accepted file.
     /// </summary>
-    private IReadOnlyList<Evmeno.Desktop.Core.KeywordRule> RequestedKeywordRules()
+    private IReadOnlyList<KeywordRule> RequestedKeywordRules()
     {
         var requested = ReadFile(KeywordRequestPath);
         // An unreadable or unparsable request falls back to the accepted rules, so the requested
         // set is never shown empty by mistake.
-        return requested is not null ? Evmeno.Desktop.Core.KeywordRules.Parse(requested) ?? AcceptedKeywordRules() : AcceptedKeywordRules();
+        return requested is not null ? KeywordRules.Parse(requested) ?? AcceptedKeywordRules() : AcceptedKeywordRules();
     }
 
     /// <summary>
@@ -1076,7 +1076,7 @@ internal sealed class Bridge
     /// </summary>
     private object KeywordView()
     {
-        var now = Evmeno.Desktop.Core.TrustedClock.Now().ToUnixTimeMilliseconds();
+        var now = TrustedClock.Now().ToUnixTimeMilliseconds();
         var accepted = AcceptedKeywordRules();
         var heldIds = accepted.Select(r => r.Id).ToHashSet(StringComparer.Ordinal);
         // Accepted rules come first, then requested rules whose ids are not yet accepted, marked
@@ -1088,14 +1088,14 @@ internal sealed class Bridge
         return rows;
     }
 
-    private static object KeywordRow(Evmeno.Desktop.Core.KeywordRule r, long now, bool waiting) => new {
+    private static object KeywordRow(KeywordRule r, long now, bool waiting) => new {
         id = r.Id,
         words = r.Words,
-        scope = Evmeno.Desktop.Core.KeywordRules.ScopeName(r.Scope),
+        scope = KeywordRules.ScopeName(r.Scope),
         target = r.Target,
         readTitle = r.ReadTitle,
         readContent = r.ReadContent,
-        action = Evmeno.Desktop.Core.KeywordRules.ActionName(r.Action),
+        action = KeywordRules.ActionName(r.Action),
         minutes = r.Minutes,
         locked = r.Promised(now),
         forever = r.UntilMs == long.MaxValue,
@@ -1122,15 +1122,15 @@ internal sealed class Bridge
                     }
                 }
 
-        if (!Evmeno.Desktop.Core.KeywordRules.TryScope(Str(a, "scope"), out var scope)
-            || !Evmeno.Desktop.Core.KeywordRules.TryAction(Str(a, "action"), out var action)) {
+        if (!KeywordRules.TryScope(Str(a, "scope"), out var scope)
+            || !KeywordRules.TryAction(Str(a, "action"), out var action)) {
             return new { ok = false, reason = "invalid" };
         }
 
         var minutes = a.TryGetProperty("minutes", out var m) && m.TryGetInt32(out var mm) ? mm : 0;
         var days = a.TryGetProperty("days", out var d) && d.TryGetInt32(out var dd) ? dd : 0;
         var mandatory = Bool(a, "mandatory");
-        var rule = new Evmeno.Desktop.Core.KeywordRule(
+        var rule = new KeywordRule(
             Guid.NewGuid().ToString("N"),
             words,
             scope,
@@ -1138,7 +1138,7 @@ internal sealed class Bridge
             Bool(a, "readTitle"),
             Bool(a, "readContent"),
             action,
-            Evmeno.Desktop.Core.KeywordRules.HasMinutes(action) ? minutes : 0,
+            KeywordRules.HasMinutes(action) ? minutes : 0,
             mandatory,
             // Lifetime only counts for a mandatory rule.
             Bool(a, "lifetime") && mandatory,
@@ -1147,7 +1147,7 @@ internal sealed class Bridge
             0,
             0
         );
-        if (!Evmeno.Desktop.Core.KeywordRules.IsValid(rule)) return new { ok = false, reason = "invalid" };
+        if (!KeywordRules.IsValid(rule)) return new { ok = false, reason = "invalid" };
 
         // The cap of 200 rules is counted over the requested and accepted sets together.
         var requested = RequestedKeywordRules();
@@ -1159,7 +1159,7 @@ internal sealed class Bridge
         if (combined.Count >= 200) return new { ok = false, reason = "full" };
         // The request holds the whole set every write.
         var next = requested.Append(rule).ToList();
-        return !WriteFile(KeywordRequestPath, Evmeno.Desktop.Core.KeywordRules.Write(next)) ? new { ok = false, reason = (string?)"io" } : new { ok = true, reason = (string?)null };
+        return !WriteFile(KeywordRequestPath, KeywordRules.Write(next)) ? new { ok = false, reason = (string?)"io" } : new { ok = true, reason = (string?)null };
     }
     private object? DeleteKeywordRule(JsonElement args){
         // A missing or non-string id becomes the empty string. Deleting it then rewrites the
@@ -1167,7 +1167,7 @@ internal sealed class Bridge
         var id = args.ValueKind == JsonValueKind.Array && args.GetArrayLength() > 0 && args[0].ValueKind == JsonValueKind.String
             ? (args[0].GetString() ?? "") : "";
 
-        var nowMs = Evmeno.Desktop.Core.TrustedClock.Now().ToUnixTimeMilliseconds();
+        var nowMs = TrustedClock.Now().ToUnixTimeMilliseconds();
 
         // A rule whose promise still holds in the accepted set cannot be removed.
         var current = AcceptedKeywordRules().FirstOrDefault(r => r.Id == id);
@@ -1177,7 +1177,7 @@ internal sealed class Bridge
 
         // A rule that is already gone counts as removed.
         var next = RequestedKeywordRules().Where(r => r.Id != id).ToList();
-        return !WriteFile(KeywordRequestPath, Evmeno.Desktop.Core.KeywordRules.Write(next)) ? new { ok = false, reason = (string?)"io" } : new { ok = true, reason = (string?)null };
+        return !WriteFile(KeywordRequestPath, KeywordRules.Write(next)) ? new { ok = false, reason = (string?)"io" } : new { ok = true, reason = (string?)null };
     }
 
     /// <summary>One file's text, or null when it is not there or cannot be read.</summary>
@@ -1208,9 +1208,9 @@ internal sealed class Bridge
     }
 
     private ModeEnforcer? _modeEnforcer;
-    private Evmeno.Desktop.Core.ModeService? _modeService;
+    private ModeService? _modeService;
 
-    private Evmeno.Desktop.Core.ModeService Modes
+    private ModeService Modes
     {
         // The mode service is created on first use and reused after that.
         get => _modeService ??= new(_stateDir);
@@ -1243,7 +1243,7 @@ internal sealed class Bridge
         var obj = Arg(a, 0);
         // The wire string decides which page a mode belongs to, so an unrecognised one is
         // refused rather than guessed at.
-        if (Evmeno.Desktop.Core.ModeFile.ParseKind(Str(obj, "kind")) is not { } kind)
+        if (ModeFile.ParseKind(Str(obj, "kind")) is not { } kind)
             return new { ok = false, reason = "invalid" };
         var items = new List<string>();
         if (obj.TryGetProperty("apps", out var apps) && apps.ValueKind == JsonValueKind.Array)
@@ -1251,11 +1251,11 @@ internal sealed class Bridge
                 if (v.ValueKind == JsonValueKind.String)
                     if (v.GetString() is { Length: > 0 } it) items.Add(it);
 
-        var def = new Evmeno.Desktop.Core.ModeDef(
+        var def = new ModeDef(
             Str(obj, "id") is { Length: > 0 } id ? id : Guid.NewGuid().ToString(),
             kind,
             Str(obj, "name") ?? "",
-            Str(obj, "icon") ?? (kind == Evmeno.Desktop.Core.ModeKind.Sleep ? "moon" : "book"),
+            Str(obj, "icon") ?? (kind == ModeKind.Sleep ? "moon" : "book"),
             items,
             IntOrNull(obj, "window_start_min"),
             IntOrNull(obj, "window_end_min"),
@@ -1264,7 +1264,7 @@ internal sealed class Bridge
         // With no commitment object, the default element reads as not mandatory, not lifetime and
         // 0 days.
         var c = obj.TryGetProperty("commitment", out var co) ? co : default;
-        var commitment = new Evmeno.Desktop.Core.CommitmentInput(Bool(c, "mandatory"), Bool(c, "lifetime"), IntOrNull(c, "days") ?? 0);
+        var commitment = new CommitmentInput(Bool(c, "mandatory"), Bool(c, "lifetime"), IntOrNull(c, "days") ?? 0);
         return Answer(Modes.Save(def, commitment));
     }
 
@@ -1280,11 +1280,11 @@ internal sealed class Bridge
             ? new { ok = true, state = ModesView() }
             : (object?)new { ok = false, reason = change.Refusal switch
             {
-                Evmeno.Desktop.Core.ModeRefusal.Locked => "locked",
-                Evmeno.Desktop.Core.ModeRefusal.Busy => "busy",
-                Evmeno.Desktop.Core.ModeRefusal.Unknown => "unknown",
-                Evmeno.Desktop.Core.ModeRefusal.Full => "full",
-                Evmeno.Desktop.Core.ModeRefusal.StoreError => "io",
+                ModeRefusal.Locked => "locked",
+                ModeRefusal.Busy => "busy",
+                ModeRefusal.Unknown => "unknown",
+                ModeRefusal.Full => "full",
+                ModeRefusal.StoreError => "io",
                 _ => "invalid",
             }};
     }
@@ -1302,7 +1302,7 @@ internal sealed class Bridge
             modes = state.Modes.Select(m => new
             {
                 id = m.Id,
-                kind = Evmeno.Desktop.Core.ModeFile.KindWire(m.Kind),
+                kind = ModeFile.KindWire(m.Kind),
                 name = m.Name,
                 icon = m.Icon,
                 apps = m.Apps,
@@ -1320,8 +1320,8 @@ internal sealed class Bridge
             {
                 kind = active.Kind switch
                 {
-                    Evmeno.Desktop.Core.ActiveKind.Sleep => "sleep",
-                    Evmeno.Desktop.Core.ActiveKind.Focus => "focus",
+                    ActiveKind.Sleep => "sleep",
+                    ActiveKind.Focus => "focus",
                     _ => "none",
                 },
                 modeId = active.ModeId,
