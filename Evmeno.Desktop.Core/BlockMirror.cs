@@ -85,7 +85,7 @@ public static class BlockMirror
         var days = remaining <= 0 ? 0 : (remaining + MsPerDay - 1) / MsPerDay;
         // An expired or past term still mirrors as one day, never zero, and the cap keeps the int
         // cast in range. Example: 36 hours left is 2 days; 1 ms left is 1 day.
-        return (int)Math.Clamp(days, 1L, 999_999L);
+        return (int)Math.Clamp(days, SelfBlocks.MinCommitmentDays, SelfBlocks.MaxCommitmentDays);
     }
 
     // Bound createdAt both ways: never negative, never later than "now".

@@ -328,7 +328,7 @@ internal sealed class Bridge
         };
         _poll.Start();
         // While the feed is still settling after an action, it is followed once a second.
-        _settle.Interval = 1000;
+        _settle.Interval = DashboardFeed.SettleTickMs;
         // The settle timer stops itself once the feed no longer reports Settling. Acted() is what
         // starts it again.
         _settle.Tick += (_, _) => { if (!_dashboard.Settling) _settle.Stop(); else _ = _dashboard.FollowAsync(); };
@@ -1156,7 +1156,7 @@ internal sealed class Bridge
         // set holds at most 200.
         var combined = requested.Select(x => x.Id).ToHashSet();
         combined.UnionWith(AcceptedKeywordRules().Select(x => x.Id));
-        if (combined.Count >= 200) return new { ok = false, reason = "full" };
+        if (combined.Count >= KeywordRules.MaxRules) return new { ok = false, reason = "full" };
         // The request holds the whole set every write.
         var next = requested.Append(rule).ToList();
         return !WriteFile(KeywordRequestPath, KeywordRules.Write(next)) ? new { ok = false, reason = (string?)"io" } : new { ok = true, reason = (string?)null };

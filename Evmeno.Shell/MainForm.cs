@@ -299,7 +299,7 @@ public sealed class MainForm : WinForms.Form
                     // If the self-update reports that it handled the update, the
                     // installed-component check is skipped.
                     if (await SelfUpdate.CheckAndApplyAsync(relaunch: true)) return;
-                    GuardianArm.UpdateInstalledIfNewer(59);
+                    GuardianArm.UpdateInstalledIfNewer(SelfUpdate.OwnVersionCode);
                 }
                 catch (Exception)
                 {
