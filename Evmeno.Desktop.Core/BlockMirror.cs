@@ -6,7 +6,7 @@ using System.Linq;
 
 namespace Evmeno.Desktop.Core;
 
-/// <summary>Bridges the local blocklist and the wire's generic rows (#3008).</summary>
+/// <summary>Bridges the local blocklist and the wire's generic rows.</summary>
 public static class BlockMirror
 {
     /// <summary>The longest id a wire block row may carry.</summary>
@@ -26,7 +26,7 @@ public static class BlockMirror
         // BlockWire.Sections fixes the section order of the output.
         foreach (var section in BlockWire.Sections)
         {
-            // #3009: twins (scheme/case/slash/dot spellings of one site) fold on the
+            // Twins (scheme/case/slash/dot spellings of one site) fold on the
             // way OUT too.
             foreach (var item in section == BlockSection.Sites
                 ? FoldSiteTwins(set.Sites) : set[section])
@@ -47,11 +47,11 @@ public static class BlockMirror
         var value = item.Value?.Trim() ?? "";
         if (value.Length == 0) return null;
         if (value.Length > MaxValueLength) value = value[..MaxValueLength];
-        // A daily time limit (#2785) carries its allowance to the other OSes.
+        // A daily time limit carries its allowance to the other OSes.
         int? daily = null;
         if (section == BlockSection.TimeLimits)
         {
-            // The rule's own floor (#3014): an invalid allowance mirrors nothing.
+            // The rule's own floor: an invalid allowance mirrors nothing.
             if (!BlockSafety.IsValidDailyMinutes(item.DailyMinutes)) return null;
             daily = item.DailyMinutes;
         }
@@ -92,7 +92,7 @@ public static class BlockMirror
     static long BoundedCreatedAt(long createdAt, long nowMs) => createdAt < 0 ? 0 : Math.Min(createdAt, nowMs);
 
     /// <summary>Folds scheme/case/slash/dot twins to one canonical row — ALL the spellings'
-    /// bits union (#3009). Locally-stored spellings merge for real; the wire format's
+    /// bits union. Locally-stored spellings merge for real; the wire format's
     /// lossless-restore contract is unchanged since the receiving side folds twins the
     /// same way. Order: first canonical-spelling twin, then creation order.</summary>
     public static List<BlockItem> FoldSiteTwins(IReadOnlyList<BlockItem> sites)
@@ -119,7 +119,7 @@ public static class BlockMirror
             var merged = first;
             foreach (var other in group)
                 if (!ReferenceEquals(other, first)) merged = SelfBlocks.Join(merged, other);
-            // The merged row takes the canonical spelling, so matching stays spelling-proof (#3009).
+            // The merged row takes the canonical spelling, so matching stays spelling-proof.
             var canonical = SiteAddress.Canonical(merged.Value);
             // If canonicalising yields nothing, the joined value is kept as it is rather than
             // emptied.
@@ -213,15 +213,15 @@ public static class BlockMirror
     {
         BlockSection.Paths => BlockSafety.IsSafePathTarget(item.Value),
         BlockSection.Extensions => BlockSafety.IsValidExtensionId(item.Value),
-        // Only a SPECIFIC token may restore (#3013): a sentinel like "*" is no
+        // Only a SPECIFIC token may restore: a sentinel like "*" is no
         // specific app at all — restoring it would block every app on the device.
         BlockSection.Apps or BlockSection.TimeLimits
             => BlockSafety.IsSpecificAppToken(item.Value, item.Match),
         _ => true,
     };
 
-    /// <summary>The platforms cannot be byte-identical (#3009) — they
-    /// fingerprint equivalence instead (#2824).</summary>
+    /// <summary>The platforms cannot be byte-identical — they
+    /// fingerprint equivalence instead.</summary>
     public static string Fingerprint(BlockSet set)
     {
         ArgumentNullException.ThrowIfNull(set);
@@ -234,8 +234,8 @@ public static class BlockMirror
                     .Append(BlockWire.Wire(item.Match)).Append('\u0001')
                     .Append(item.Mandatory ? '1' : '0').Append(item.Lifetime ? '1' : '0').Append('\u0001')
                     .Append(item.Until?.ToString(System.Globalization.CultureInfo.InvariantCulture) ?? "-").Append('\u0001')
-                    // The daily allowance is part of what the platforms must agree on (#2785),
-                    // and so is the schedule (#3167).
+                    // The daily allowance is part of what the platforms must agree on,
+                    // and so is the schedule.
                     .Append(item.DailyMinutes?.ToString(System.Globalization.CultureInfo.InvariantCulture) ?? "-")
                     .Append(item.Schedule is { } s ? $"\u0001{s.DaysMask}/{s.WindowStartMin}/{s.WindowEndMin}" : "").Append('\n');
         }
