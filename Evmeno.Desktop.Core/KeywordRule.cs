@@ -19,7 +19,7 @@ public sealed record KeywordRule(
     bool Lifetime = false,
     /// <summary>Whole days the mandatory rule stays.</summary>
     int Days = 0,
-    /// <summary>When the teacher made it locally (Unix ms, trusty clock).</summary>
+    /// <summary>When the teacher made it locally (Unix ms, trusted clock).</summary>
     long MadeMs = 0,
     /// <summary>The promise end, stamped by the service.</summary>
     long UntilMs = 0,

@@ -43,7 +43,7 @@ public static class ModeResolver {
 
             // A window's StartedAt is its start today or, past midnight, yesterday. That is what
             // the sleep and naming tie-breaks below compare.
-            applies.Add((m, atMs + (long)toEnd * MsPerMinute, atMs - (long)elapsed * MsPerMinute));
+            applies.Add((m, atMs + toEnd * MsPerMinute, atMs - elapsed * MsPerMinute));
         }
 
         // A session whose mode is gone from Modes is ignored, not an error.

@@ -168,7 +168,7 @@ public static class PageThemePeek
         var at = 0;
 
         marker[at++] = PutRecord;
-        ((ReadOnlySpan<byte>)ascii).CopyTo(marker.AsSpan(at, ascii.Length));
+        ascii.CopyTo(marker.AsSpan(at, ascii.Length));
 
         return marker;
     }

@@ -1,5 +1,3 @@
-using System.Text.Json;
-
 #pragma warning disable S2589 // Needed: nullable-annotated properties read on values assigned elsewhere.
 
 namespace Evmeno.Desktop.Core;

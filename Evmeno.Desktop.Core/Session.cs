@@ -1,6 +1,3 @@
-using System.Net.Http.Json;
-using System.Text.Json.Serialization;
-
 namespace Evmeno.Desktop.Core;
 
 /// <summary>Outcome of an activation attempt.</summary>

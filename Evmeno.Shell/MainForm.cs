@@ -1,10 +1,8 @@
 using System.IO;
 using System.Runtime.InteropServices;
-using System.Text.Json;
 using Evmeno.Desktop.Core;
 using Microsoft.Web.WebView2.Core;
 using Microsoft.Web.WebView2.WinForms;
-using Microsoft.Win32;
 using WinForms = System.Windows.Forms;
 using WinDrawing = System.Drawing;
 

@@ -3,7 +3,6 @@ using System.Runtime.InteropServices;
 using System.Text;
 using System.Text.Json;
 using Evmeno.Desktop.Core;
-using WinDrawing = System.Drawing;
 using WinForms = System.Windows.Forms;
 
 namespace Evmeno.Shell;

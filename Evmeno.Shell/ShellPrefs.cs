@@ -2,7 +2,6 @@ namespace Evmeno.Shell;
 
 using System;
 using System.IO;
-using System.Text.Json;
 
 /// <summary>
 /// Folder conventions: the shell's local data folder under LocalApplicationData, and the WebView2 user-data
